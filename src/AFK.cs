@@ -34,7 +34,8 @@ namespace AFK
       AfkConfig.Bind(Config);
 
       PatchHarmony = new Harmony(PluginGUID);
-      // This applies the BaseAI sight and hearing prefixes in this assembly.
+      // This applies every patch in this assembly: the BaseAI sight and hearing prefixes and the damage and aggro
+      // hooks that feed the quiet timers.
       PatchHarmony.PatchAll(global::System.Reflection.Assembly.GetExecutingAssembly());
 
       Logger.LogInfo(
@@ -882,6 +883,69 @@ namespace AFK
   }
 
   // ---- Harmony patches -------------------------------------------------------------------------------------------
+
+  // Character.Damage runs on the attacker's machine, so every hit the local player lands (melee, arrows, bombs)
+  // passes here before it travels to the victim.
+  [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+  internal static class Patch_Damage
+  {
+    private static void Prefix(Character __instance, HitData hit)
+    {
+      try
+      {
+        var player = Player.m_localPlayer;
+        if (player != null && hit.GetAttacker() == player && __instance != player)
+          AfkState.OnLocalPlayerDealtDamage();
+      }
+      catch (Exception exception)
+      {
+        AFK.LogError($"Patch Character.Damage: {exception}");
+      }
+    }
+  }
+
+  // RPC_Damage runs where the victim is owned. A creature's hit on an AFK player is skipped before it deals
+  // damage; hits from players and from no attacker (falling, fire) go through.
+  [HarmonyPatch(typeof(Character), "RPC_Damage")]
+  internal static class Patch_RPC_Damage
+  {
+    private static bool Prefix(Character __instance, HitData hit)
+    {
+      try
+      {
+        var attacker = hit.GetAttacker();
+        if (attacker == null || __instance != Player.m_localPlayer)
+          return true;
+
+        AfkState.OnLocalPlayerTookDamage();
+        return !(AfkState.Active && AfkConfig.IgnoreEnemyDamage.Value && attacker is not Player);
+      }
+      catch (Exception exception)
+      {
+        AFK.LogError($"Patch Character.RPC_Damage: {exception}");
+        return true;
+      }
+    }
+  }
+
+  // The game's combat signal: an alerted creature holding the player as its target, re-sent about every 0.5 s.
+  // Sensed alone (a deer noticing or fleeing) does not count.
+  [HarmonyPatch(typeof(Player), "RPC_OnTargeted")]
+  internal static class Patch_RPC_OnTargeted
+  {
+    private static void Prefix(Player __instance, bool alerted)
+    {
+      try
+      {
+        if (alerted && __instance == Player.m_localPlayer)
+          AfkState.OnLocalPlayerTargetedByHostile();
+      }
+      catch (Exception exception)
+      {
+        AFK.LogError($"Patch Player.RPC_OnTargeted: {exception}");
+      }
+    }
+  }
 
   [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.CanHearTarget), new[] { typeof(Transform), typeof(float), typeof(Character) })]
   internal static class Patch_CanHearTarget
