@@ -97,7 +97,6 @@ namespace BepInEx.Configuration
       var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
       if (_fileValues.TryGetValue((section, key), out var text))
         entry.SetSerialized(text);
-      _entries.RemoveAll(e => e.Section == section && e.Key == key);
       _entries.Add(entry);
       Save();
       return entry;
