@@ -88,9 +88,8 @@ namespace AFK.Tests
 
     public void Dispose()
     {
-      if (Resources.FindObjectsOfTypeAll<GameObject>().Contains(PluginObject))
-        UnityEngine.Object.Destroy(PluginObject);
-      foreach (var item in _objects.Concat<UnityEngine.Object>(_fonts).Append(TMP_Settings.defaultFontAsset))
+      // Destroy passes over what a test already destroyed.
+      foreach (var item in _objects.Prepend(PluginObject).Concat<UnityEngine.Object>(_fonts).Append(TMP_Settings.defaultFontAsset))
         UnityEngine.Object.Destroy(item);
       Player.m_localPlayer = null!;
       Chat.instance = null!;
