@@ -36,7 +36,7 @@ namespace AFK
       PatchHarmony = new Harmony(PluginGUID);
       // This applies every patch in this assembly: the BaseAI sight and hearing prefixes and the damage and aggro
       // hooks that feed the quiet timers.
-      PatchHarmony.PatchAll(global::System.Reflection.Assembly.GetExecutingAssembly());
+      PatchHarmony.PatchAll(Assembly.GetExecutingAssembly());
 
       Logger.LogInfo(
         $"{PluginName} {PluginVersion} loaded - toggle: {AfkConfig.ToggleKey.Value}, " +
