@@ -619,7 +619,7 @@ namespace AFK
       var wasRequested = Requested;
       var wasActive = Active;
 
-      var requestedByInput = false;
+      var requestedByToggleKey = false;
       string? statusNotification = null;
 
       // Input is ignored while the mod is off, the player is dead, or chat, the console, menus,
@@ -631,7 +631,7 @@ namespace AFK
           // The toggle key takes precedence over the sit key and over action input in the same
           // frame.
           SetRequested(!Requested);
-          requestedByInput = true;
+          requestedByToggleKey = true;
         }
         else if (AfkConfig.SitTriggers.Value && PressedSit(player))
         {
@@ -657,7 +657,7 @@ namespace AFK
       // The action-input cancel text set above wins over the computed one. A request change is
       // announced only when the toggle key caused it, so sitting down alone produces no "waiting"
       // message; activation and deactivation are always announced.
-      statusNotification ??= StatusMessage(wasRequested, wasActive, notifyRequestChange: requestedByInput);
+      statusNotification ??= StatusMessage(wasRequested, wasActive, notifyRequestChange: requestedByToggleKey);
       if (statusNotification != null)
         OnStatusChanged(player, statusNotification);
 
@@ -814,10 +814,10 @@ namespace AFK
       if (ZInput.GetButtonDown("Sit"))
         return true;
 
-      var isSitting = player.InPlaceMode();
-      var jsCombatMode = ZInput.GetButton("JoyAltKeys");
+      var inPlaceMode = player.InPlaceMode();
+      var altKeysHeld = ZInput.GetButton("JoyAltKeys");
       // The gamepad sit button counts on release, not on press.
-      return !isSitting && !jsCombatMode && ZInput.GetButtonUp("JoySit");
+      return !inPlaceMode && !altKeysHeld && ZInput.GetButtonUp("JoySit");
     }
 
     private static readonly string[] ActionButtons =
